@@ -113,22 +113,11 @@ namespace CrashUploader.Base.UI
             autoReport = TheAutoReport;
             commitSymbols = TheCommitSymbols;
 
-            // LogInfo writes only once LogFile is open. It is opened below, so these calls write
-            // nothing unless an earlier instance already opened it.
-            LogInfo("ReportFolder: " + TheReportFolder);
-            LogInfo("DumpServer: " + TheDumpServer);
-            LogInfo("AutoReport: " + TheAutoReport.ToString());
-            LogInfo("CommitSymbols: " + TheCommitSymbols.ToString());
-
-            string WorkingDir = Directory.GetCurrentDirectory();
-            LogInfo("WorkingDir = " + WorkingDir);
             DirectoryInfo ReportFolderInfo = new DirectoryInfo(reportFolder);
 
             // The executable folder is two levels above the crash folder, so for E\crashes\<crash>
             // it is E.
             executableFolder = ReportFolderInfo.Parent.Parent.FullName;
-
-            LogInfo("Executable folder = " + executableFolder);
 
             if (_symbolSender != null)
                 _symbolSender.Initialize(this);
@@ -143,15 +132,25 @@ namespace CrashUploader.Base.UI
                 // One log per process, named by process id, such as CrashUploader.1234.txt. It is
                 // opened for append, so a reused id adds to the old file.
                 string LogPath = Path.Combine(LogsFolder, "CrashUploader." + MyProcess + ".txt");
-                LogInfo("Uploader log file = " + LogPath);
                 LogFile = new StreamWriter(LogPath, true);
                 LogFile.AutoFlush = true;
+                LogInfo("Uploader log file = " + LogPath);
                 // Shared by all runs and opened for append; each successful upload adds one line.
                 string CrashListPath = Path.Combine(LogsFolder, "crashlist.txt");
                 LogInfo("Uploader crash list file = " + CrashListPath);
                 CrashListFile = new StreamWriter(CrashListPath, true);
                 CrashListFile.AutoFlush = true;
             }
+
+            // LogInfo writes only once LogFile is open, so the settings are logged from here on.
+            LogInfo("ReportFolder: " + TheReportFolder);
+            LogInfo("DumpServer: " + TheDumpServer);
+            LogInfo("AutoReport: " + TheAutoReport.ToString());
+            LogInfo("CommitSymbols: " + TheCommitSymbols.ToString());
+
+            string WorkingDir = Directory.GetCurrentDirectory();
+            LogInfo("WorkingDir = " + WorkingDir);
+            LogInfo("Executable folder = " + executableFolder);
 
             // parse date from crash folder name
             string[] CrashFolderItems = ReportFolderInfo.Name.Split('_');
@@ -169,7 +168,6 @@ namespace CrashUploader.Base.UI
             catch (Exception ex)
             {
                 ShowError("Cannot parse date time from file name." + ex.Message);
-                CloseMainForm();
             }
 
             // Runs dxdiag synchronously inside the constructor, so showing the form can wait up to
@@ -544,7 +542,10 @@ namespace CrashUploader.Base.UI
 
         public void Run()
         {
-            Application.Run(this);
+            // Without a date from the crash folder's name the error has been shown and the dialog
+            // does not open, so the program ends.
+            if (ReportDate != DateTime.MinValue)
+                Application.Run(this);
         }
 
         public string GetCpuIddentifier()
@@ -633,6 +634,7 @@ namespace CrashUploader.Base.UI
             {
                 ShowError("Report folder not found.");
                 Application.Exit();
+                return;
             }
 
             LogInfo("Writing report description.");
@@ -721,6 +723,7 @@ namespace CrashUploader.Base.UI
 			{
 				Cleanup(compressedOutputName, sourcePath);
 				CloseMainForm();
+				return;
 			}
 
 			UpdateStatus("Failed Try Sending Again!");
