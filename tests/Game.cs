@@ -58,19 +58,26 @@ namespace CrashUploader.Tests
         }
 
         /// <summary>
-        /// Runs a call on the dialog's thread, once the dialog is open and loaded.
+        /// Runs a call on the dialog's thread once the dialog is ready: by default once Send can be
+        /// clicked. Mono runs such calls even while the dialog is still loading.
         /// </summary>
-        public T OnDialog<T>(Func<Uploader, T> call)
+        public T OnDialog<T>(Func<Uploader, T> call, Func<Uploader, bool> ready = null)
         {
+            ready = ready ?? (form => form.sendButton.CanSelect);
             var watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(60))
             {
                 Uploader dialog = Application.OpenForms.OfType<Uploader>().FirstOrDefault(form => form.reportFolder == Crash);
                 if (dialog != null && dialog.IsHandleCreated)
-                    return (T)dialog.Invoke(call, dialog);
+                {
+                    var result = (Tuple<bool, T>)dialog.Invoke(new Func<Tuple<bool, T>>(() =>
+                        ready(dialog) ? Tuple.Create(true, call(dialog)) : Tuple.Create(false, default(T))));
+                    if (result.Item1)
+                        return result.Item2;
+                }
                 Thread.Sleep(50);
             }
-            throw new TimeoutException("The dialog did not open.");
+            throw new TimeoutException("The dialog did not get ready.");
         }
 
         /// <summary>

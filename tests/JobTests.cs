@@ -100,9 +100,9 @@ namespace CrashUploader.Tests
             using (var game = new Game())
             {
                 game.Start("--dumpserver=" + game.Server, "--autoreport");
-                var dialog = game.OnDialog(form => new { form.sendButton.Text, Enabled = form.Controls.Cast<System.Windows.Forms.Control>().Any(control => control.Enabled) });
-                Assert.Equal("Auto Report Enabled...", dialog.Text);
-                Assert.False(dialog.Enabled);
+                // Ready once every control is disabled, which must come before the send starts.
+                string button = game.OnDialog(form => form.sendButton.Text, form => form.Controls.Cast<System.Windows.Forms.Control>().All(control => !control.Enabled));
+                Assert.Equal("Auto Report Enabled...", button);
                 game.WaitForEnd();
 
                 using (ZipFile sent = ZipFile.Read(Path.Combine(game.Server, ZipName)))
