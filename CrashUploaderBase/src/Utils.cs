@@ -98,8 +98,9 @@ namespace CrashUploader.Base
         /// </summary>
         public static IList<string> GetFolderContent(string folder)
         {
-            string root = new DirectoryInfo(folder).FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return new DirectoryInfo(folder).GetFiles("*", SearchOption.AllDirectories)
+            var directory = new DirectoryInfo(folder);
+            string root = directory.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return directory.GetFiles("*", SearchOption.AllDirectories)
                 .Select(file => file.FullName.Substring(root.Length))
                 .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)
                 .ToList();

@@ -9,16 +9,14 @@ namespace SimpleImpersonation
         NewCredentials,
     }
 
+    /// <summary>
+    /// The account to log on with; no logon takes place here.
+    /// </summary>
     public class UserCredentials
     {
         public UserCredentials(string domain, string username, string password)
         {
-            Domain = domain;
-            Username = username;
         }
-
-        public string Domain { get; }
-        public string Username { get; }
     }
 
     public static class Impersonation
