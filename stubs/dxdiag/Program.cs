@@ -23,7 +23,7 @@ namespace DxDiag
 
             string[] cpuInfo = ReadLines("/proc/cpuinfo");
             string[] memInfo = ReadLines("/proc/meminfo");
-            long swapTotal = Megabytes(memInfo, "SwapTotal");
+            long swapFree = Megabytes(memInfo, "SwapFree");
             var tags = new List<KeyValuePair<string, string>>
             {
                 Tag("Time of this report", DateTime.Now.ToString(CultureInfo.InvariantCulture)),
@@ -34,7 +34,7 @@ namespace DxDiag
                 Tag("System Model", ReadLines("/sys/class/dmi/id/product_name").FirstOrDefault()),
                 Tag("Processor", (Value(cpuInfo, "model name", ':') ?? "Unknown") + " (" + Environment.ProcessorCount + " CPUs)"),
                 Tag("Memory", Megabytes(memInfo, "MemTotal") + "MB RAM"),
-                Tag("Page File", (swapTotal - Megabytes(memInfo, "SwapFree")) + "MB used, " + Megabytes(memInfo, "SwapFree") + "MB available"),
+                Tag("Page File", (Megabytes(memInfo, "SwapTotal") - swapFree) + "MB used, " + swapFree + "MB available"),
             };
 
             using (var writer = new StreamWriter(args[t + 1]))
