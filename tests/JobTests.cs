@@ -78,14 +78,17 @@ namespace CrashUploader.Tests
                 string zip = Path.Combine(game.Server, ZipName);
                 using (ZipFile sent = ZipFile.Read(zip))
                 {
+                    string Text(string entry)
+                    {
+                        var content = new MemoryStream();
+                        sent[entry].Extract(content);
+                        return System.Text.Encoding.UTF8.GetString(content.ToArray());
+                    }
+
                     Assert.Equal(new[] { "Description.txt", "crash.dmp", "crash_tags.txt", "game.log" }, sent.EntryFileNames.OrderBy(name => name, StringComparer.Ordinal));
-                    var description = new MemoryStream();
-                    sent["Description.txt"].Extract(description);
-                    Assert.StartsWith("Crashed while loading level 3", System.Text.Encoding.UTF8.GetString(description.ToArray()));
+                    Assert.StartsWith("Crashed while loading level 3", Text("Description.txt"));
                     // The zip is named by the Machine ID in its crash tags.
-                    var tags = new MemoryStream();
-                    sent["crash_tags.txt"].Extract(tags);
-                    string machineId = Regex.Match(System.Text.Encoding.UTF8.GetString(tags.ToArray()), @"\[Machine ID\]\[([0-9a-f]{32})\]").Groups[1].Value;
+                    string machineId = Regex.Match(Text("crash_tags.txt"), @"\[Machine ID\]\[([0-9a-f]{32})\]").Groups[1].Value;
                     Assert.Equal(ZipName, "2026-12-01_10.20.30_" + machineId + ".zip");
                 }
                 Assert.EndsWith("[INFO]: " + ZipName, game.CrashList.Trim());
