@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using SimpleImpersonation;
 using System.IO;
+using System.Configuration;
 
 namespace CrashUploader.Base.Local
 {
@@ -65,7 +66,7 @@ namespace CrashUploader.Base.Local
             {
                 // NewCredentials keeps the local identity and uses the given account only for
                 // remote access, which is what a share copy needs.
-                result = Impersonation.RunAsUser(new UserCredentials("EXAMPLEDOMAIN", "upload_user", "<password>"), LogonType.NewCredentials, action);
+                result = Impersonation.RunAsUser(new UserCredentials(ConfigurationManager.AppSettings["DumpServerDomain"], ConfigurationManager.AppSettings["DumpServerUser"], ConfigurationManager.AppSettings["DumpServerPassword"]), LogonType.NewCredentials, action);
             }
             catch (Exception e)
             {

@@ -5,6 +5,7 @@ using MySql.Data.MySqlClient;
 using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
+using System.Configuration;
 
 namespace CrashUploader.Base.Local
 {
@@ -14,8 +15,7 @@ namespace CrashUploader.Base.Local
     /// </summary>
     public class SymbolSender : ISymbolSender
     {
-        public static string databaseConnectionStr = "server=symbols-db.example; " +
-                                                     "user id=integrator; password=<password>; database=symbols; convert zero datetime=True; connection timeout=900; ";
+        public static string databaseConnectionStr = ConfigurationManager.ConnectionStrings["SymbolsDatabase"].ConnectionString;
 
         ICrashUploader _crashUploader;
 
