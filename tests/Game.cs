@@ -15,13 +15,14 @@ namespace CrashUploader.Tests
 {
     /// <summary>
     /// A game folder of its own, laid out as a game leaves it: the crash folder in crashes/, the
-    /// logs in logs/, and the dump server folder beside the game. Its paths are lower-case, as
-    /// SymbolSender lower-cases module paths and Mono's paths are case-sensitive.
+    /// logs in logs/, and the dump server folder in server/. It lies two levels below the root, as
+    /// a game in C:\Games\MyGame does. Its paths are lower-case, as SymbolSender lower-cases module
+    /// paths and Mono's paths are case-sensitive.
     /// </summary>
     sealed class Game : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        public string Folder { get { return Path.Combine(Root, "game"); } }
+        public string Folder { get { return Root; } }
         public string Server { get { return Path.Combine(Root, "server"); } }
         public readonly string Crash;
         Thread program;

@@ -121,7 +121,7 @@ namespace CrashUploader.Base.Local
         
         Tuple<int, string> ReadSymbolHashes(string Module)
         {
-            string folderPath = new DirectoryInfo(_crashUploader.GetExecutableFolder()).Parent.Parent.Parent.FullName;
+            string folderPath = new DirectoryInfo(_crashUploader.GetExecutableFolder()).Parent?.Parent?.Parent?.FullName;
             Stopwatch RunTime = Stopwatch.StartNew();
             var result = Utils.RunProcessAndGetOutput(new RunParameters
             {
