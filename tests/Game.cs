@@ -59,12 +59,13 @@ namespace CrashUploader.Tests
         }
 
         /// <summary>
-        /// Runs a call on the dialog's thread once the dialog is ready: by default once Send can be
-        /// clicked. Mono runs such calls even while the dialog is still loading.
+        /// Runs a call on the dialog's thread once the dialog is ready: by default once it has
+        /// loaded its controls and Send can be clicked. Mono runs such calls even before the dialog
+        /// loads.
         /// </summary>
         public T OnDialog<T>(Func<Uploader, T> call, Func<Uploader, bool> ready = null)
         {
-            ready = ready ?? (form => form.sendButton.CanSelect);
+            ready = ready ?? (form => form.Controls.Contains(form.sendButton) && form.sendButton.CanSelect);
             var watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(60))
             {
