@@ -21,9 +21,8 @@ namespace CrashUploader.Tests
     /// </summary>
     sealed class Game : IDisposable
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        public string Folder { get { return Root; } }
-        public string Server { get { return Path.Combine(Root, "server"); } }
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        public string Server { get { return Path.Combine(Folder, "server"); } }
         public readonly string Crash;
         Thread program;
         Exception programError;
@@ -59,13 +58,13 @@ namespace CrashUploader.Tests
         }
 
         /// <summary>
-        /// Runs a call on the dialog's thread once the dialog is ready: by default once it has
-        /// loaded its controls and Send can be clicked. Mono runs such calls even before the dialog
-        /// loads.
+        /// Runs a call on the dialog's thread once the dialog has loaded its controls, as Mono runs
+        /// such calls even before the dialog loads, and is ready: by default once Send can be
+        /// clicked.
         /// </summary>
         public T OnDialog<T>(Func<Uploader, T> call, Func<Uploader, bool> ready = null)
         {
-            ready = ready ?? (form => form.Controls.Contains(form.sendButton) && form.sendButton.CanSelect);
+            ready = ready ?? (form => form.sendButton.CanSelect);
             var watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(60))
             {
@@ -73,7 +72,7 @@ namespace CrashUploader.Tests
                 if (dialog != null && dialog.IsHandleCreated)
                 {
                     var result = (Tuple<bool, T>)dialog.Invoke(new Func<Tuple<bool, T>>(() =>
-                        ready(dialog) ? Tuple.Create(true, call(dialog)) : Tuple.Create(false, default(T))));
+                        dialog.Controls.Contains(dialog.sendButton) && ready(dialog) ? Tuple.Create(true, call(dialog)) : Tuple.Create(false, default(T))));
                     if (result.Item1)
                         return result.Item2;
                 }
@@ -113,7 +112,7 @@ namespace CrashUploader.Tests
 
         public void Dispose()
         {
-            Directory.Delete(Root, true);
+            Directory.Delete(Folder, true);
         }
     }
 }

@@ -103,9 +103,8 @@ namespace CrashUploader.Tests
             using (var game = new Game())
             {
                 game.Start("--dumpserver=" + game.Server, "--autoreport");
-                // Ready once the controls are in and every one is disabled, which must come before
-                // the send starts.
-                string button = game.OnDialog(form => form.sendButton.Text, form => form.Controls.Contains(form.sendButton) && form.Controls.Cast<System.Windows.Forms.Control>().All(control => !control.Enabled));
+                // Ready once every control is disabled, which must come before the send starts.
+                string button = game.OnDialog(form => form.sendButton.Text, form => form.Controls.Cast<System.Windows.Forms.Control>().All(control => !control.Enabled));
                 Assert.Equal("Auto Report Enabled...", button);
                 game.WaitForEnd();
 
