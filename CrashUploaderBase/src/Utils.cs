@@ -70,24 +70,6 @@ namespace CrashUploader.Base
             }
         }
 
-        /// <summary>
-        /// A UNC path such as \\server\share.
-        /// </summary>
-        public static bool IsNetworkPath(string path)
-        {
-            return path.StartsWith(@"\\") || path.StartsWith("//");
-        }
-
-        /// <summary>
-        /// An http, https or ftp address.
-        /// </summary>
-        public static bool IsInternetPath(string path)
-        {
-            Uri uri;
-            return Uri.TryCreate(path, UriKind.Absolute, out uri) &&
-                (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeFtp);
-        }
-
         public static bool IsDiskSpaceAvailable(string drive, long bytes)
         {
             return new DriveInfo(drive).AvailableFreeSpace >= bytes;

@@ -31,9 +31,6 @@ namespace CrashUploader.Base.Local
 
             _crashUploader.LogInfo("Sending crash files.");
 
-            bool isNetworkPath = Utils.IsNetworkPath(dumpServerPath);
-            bool isInternetPath = Utils.IsInternetPath(dumpServerPath);
-
             var action = new Func<bool>(() =>
             {
                 bool done = false;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
-using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Configuration;
@@ -38,7 +37,7 @@ namespace CrashUploader.Base.Local
 
             // Modules are split into index ranges and processed in parallel; every database call
             // opens its own connection, so no connection is shared between threads.
-            Parallel.ForEach(Partitioner.Create(0L, (long)ModuleArray.Length), range =>
+            Parallel.ForEach(Partitioner.Create(0L, ModuleArray.Length), range =>
             {
                 bool ErrorOccurredAtModule = true;
                 for (long i = range.Item1; i < range.Item2; ++i)
@@ -78,7 +77,6 @@ namespace CrashUploader.Base.Local
                                 // reported, so the file is flagged as system regardless of its
                                 // path.
                                 bool IsSystem = CheckIsSystemFile(module.FilePath, modules.Count > 1);
-                                Stopwatch readTime = Stopwatch.StartNew();
                                 if (File.Exists(module.FilePath))
                                 {
                                     Data = File.ReadAllBytes(module.FilePath);
@@ -121,9 +119,7 @@ namespace CrashUploader.Base.Local
         
         Tuple<int, string> ReadSymbolHashes(string Module)
         {
-            string folderPath = new DirectoryInfo(_crashUploader.GetExecutableFolder()).Parent?.Parent?.Parent?.FullName;
-            Stopwatch RunTime = Stopwatch.StartNew();
-            var result = Utils.RunProcessAndGetOutput(new RunParameters
+            return Utils.RunProcessAndGetOutput(new RunParameters
             {
                 workingDirectory = "",
                 fileName = "DebugInfoReader.exe",
@@ -131,8 +127,6 @@ namespace CrashUploader.Base.Local
                 sleepAfter = 100,
                 timeOut = 35000,
             });
-
-            return result;
         }
 
         bool CheckIsSystemFile(string SymFile, bool HavePdbFile)
@@ -152,7 +146,6 @@ namespace CrashUploader.Base.Local
 
         bool CheckSymbolExistsInDatabase(string Name, string Hash)
         {
-            Stopwatch runTime = Stopwatch.StartNew();
             bool result = false;
             using (MySqlConnection databaseConnection = new MySqlConnection(databaseConnectionStr))
             {
@@ -185,7 +178,6 @@ namespace CrashUploader.Base.Local
 
         void CommitSymbol(ref SymbolInfo Info)
         {
-            Stopwatch runTime = Stopwatch.StartNew();
             using (MySqlConnection databaseConnection = new MySqlConnection(databaseConnectionStr))
             {
                 try

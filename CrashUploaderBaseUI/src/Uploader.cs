@@ -653,7 +653,6 @@ namespace CrashUploader.Base.UI
             }
 
             DirectoryInfo ReportFolderInfo = new DirectoryInfo(reportFolder);
-            string Name = ReportFolderInfo.Parent.Name;
             string BasePath = ReportFolderInfo.Parent.FullName;
 
             string baseName = ReportFolderInfo.Name;
