@@ -38,7 +38,7 @@ namespace CrashUploader.Base.UI
         static StreamWriter CrashListFile = null;
 
         static System.Timers.Timer AutoSendTimer = null;
-        static bool reportBox_FistTimeFocus = false;
+        static bool reportBox_FirstTimeFocus = false;
 
         public bool autoReport { get; set; }
         public bool commitSymbols { get; set; }
@@ -202,7 +202,7 @@ namespace CrashUploader.Base.UI
                 // Board, CPU and disk serials are concatenated in this order. Any source that
                 // fails contributes an empty string, so the identifier still forms from the rest.
                 MachineIDString += GetMotherboardIdentifier();
-                MachineIDString += GetCpuIddentifier();
+                MachineIDString += GetCpuIdentifier();
                 MachineIDString += GetDiskIdentifier();
 
                 Byte[] MachineIDData = Encoding.ASCII.GetBytes(MachineIDString);
@@ -357,7 +357,7 @@ namespace CrashUploader.Base.UI
         {
             // 2 GiB, or 2,147,483,648 bytes, checked on the drive of the current directory rather
             // than the report folder's drive.
-            long minSpace = 2048l * 1024l * 1024l;
+            long minSpace = 2048L * 1024L * 1024L;
             string drivePath = Path.GetPathRoot(Environment.CurrentDirectory);
 
             bool diskSpaceValue = Utils.IsDiskSpaceAvailable(drivePath, minSpace);
@@ -389,10 +389,10 @@ namespace CrashUploader.Base.UI
         private void reportBox_ClearText(object sender, EventArgs e)
         {
             // The flag is static, so only the first focus in the process clears the placeholder.
-            if (!reportBox_FistTimeFocus)
+            if (!reportBox_FirstTimeFocus)
             {
                 reportBox.Text = "";
-                reportBox_FistTimeFocus = true;
+                reportBox_FirstTimeFocus = true;
             }
         }
 
@@ -548,7 +548,7 @@ namespace CrashUploader.Base.UI
                 Application.Run(this);
         }
 
-        public string GetCpuIddentifier()
+        public string GetCpuIdentifier()
         {
             string ret = "";
             try
@@ -710,10 +710,10 @@ namespace CrashUploader.Base.UI
 			if(!autoReport & status)
 			{
 				string CrashName = baseName + "_" + MachineId.ToString("N");
-				string SummaryMesasge = "Thank you for your help. Upload completed successfully." + Environment.NewLine +
+				string SummaryMessage = "Thank you for your help. Upload completed successfully." + Environment.NewLine +
 					"You can use the following identifier if you prefer to seek help in person: " + CrashName + " (Copied to clipboard)";
 				CopyToClipboard(CrashName);
-				ShowInfo(SummaryMesasge);
+				ShowInfo(SummaryMessage);
 			}
 
 			// Unattended runs clean up even after a failure, which deletes the crash folder and
