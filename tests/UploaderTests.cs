@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CrashUploader.Tests
 {
-    public class JobTests
+    public class UploaderTests
     {
         const string ZipName = "2026-12-01_10.20.30_00000000000000000000000000000000.zip";
 
