@@ -161,9 +161,9 @@ namespace CrashUploader.Base.UI
             {
                 string Date = CrashFolderItems[0];
                 string Time = CrashFolderItems[1].Replace('.', ':');
-                string DateTime = Date + " " + Time;
+                string DateAndTime = Date + " " + Time;
                 CultureInfo culture = CultureInfo.InvariantCulture;
-                ReportDate = System.DateTime.ParseExact(DateTime, "yyyy-MM-dd HH:mm:ss", culture);
+                ReportDate = DateTime.ParseExact(DateAndTime, "yyyy-MM-dd HH:mm:ss", culture);
             }
             catch (Exception ex)
             {
